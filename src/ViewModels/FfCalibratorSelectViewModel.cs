@@ -41,6 +41,7 @@ namespace Cores.AudCalibration.ViewModels
             }
             m_settingsManager = settingsManager;
             m_calibrationSettings = settingsManager.GetSetting<CalibrationSettings>();
+            UpdateOutputs();
             if (OutputType == OutputType.None) OutputType = m_hardware.Device.Outputs.FirstOrDefault();
             m_environmentSetupPage = new GenericSetupTabViewModel(settingsCollection: settingsManager.GetSetting<EnvironmentSettings>() );
             m_splMeterManager = SeldavexServiceProvider.ResolveOrDefault<ISplMeterManager>();
@@ -78,7 +79,7 @@ namespace Cores.AudCalibration.ViewModels
         private bool TransducerFilter(ITransducer transducer)
         {
             // we don't want to show transducers which are calibration references
-            if ((transducer.Flags&SequenceBuilder.TransducerFlags.CalibrationReference)!=0) return false;
+            if ((transducer.Flags&TransducerTypeFlags.CalibrationReference)!=0) return false;
             return m_hardware.Device.Outputs.Any(o => o.CanAssignTransducer(transducer.Type, transducer.Flags));
         }
 
@@ -111,6 +112,8 @@ namespace Cores.AudCalibration.ViewModels
         private void UpdateOutputs()
         {
             m_outputTypes.Clear();
+            foreach (var output in m_hardware.Device.Outputs)
+                m_outputTypes.Add(output);
         }
 
         public IHardware Hardware => m_hardware;

@@ -1,15 +1,10 @@
 using Cores.AudCalibration.ViewModels.Common;
-using Cores.AudCalibration.ViewModels.PerformOaeCalibration;
-using Cores.AudCalibration.ViewModels.PerformSingleCalibration;
-using Cores.AudCalibration.ViewModels.UserData;
 using Cores.AudCalibration.Views;
 using Cores.Core.Aud;
 using Cores.Core.Common;
-using Cores.Core.Oae;
 using Common.Config.Suite;
 using Common.Interfaces.Core.Aud;
 using Common.Interfaces.Core.Common;
-using Common.Interfaces.Core.Oae;
 using Common.Interfaces.Enums;
 using Common.Interfaces.Hardware;
 using Common.Interfaces.Setup;
@@ -22,7 +17,6 @@ using Seldavex.MvvmTools.Collections.Interfaces;
 using Seldavex.MvvmTools.Extensions;
 using Seldavex.MvvmTools.Helpers.Implementations;
 using Seldavex.MvvmTools.Helpers.Interfaces;
-using Seldavex.MvvmTools.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -61,12 +55,20 @@ namespace Cores.AudCalibration.ViewModels
         private ICalibrationNotes m_calNotes;
         private string m_measuredLevelText;
         private ITransducer m_transducer;
+        private readonly Earside m_earside;
+        private readonly int? m_impedance;
+        private ITransducerCalibration m_originalCalibration;
         private readonly List<CalibrationMode> m_calibrationModes = [CalibrationMode.Normal, CalibrationMode.Strict];
         private List<int> m_frequencies = [];
         private readonly IList<SignalType> m_supportedSignals = [];
         private readonly IObservableCollection<CalibrationSignalViewModel> m_signals = new ObservableCollection<CalibrationSignalViewModel>();
 
-        public FfCalibratorViewModel(IHardware hardware, OutputType outputType, ISettingsManager settingsManager)
+        public FfCalibratorViewModel(ITransducerManager transducerManager, Earside earside, OutputType outputType, ITransducer transducer, int? impedance, ISettingsManager settingsManager)
+            : this(transducerManager.Hardware, outputType.SetEarside(earside), settingsManager, transducer, earside, impedance)
+        {
+        }
+
+        public FfCalibratorViewModel(IHardware hardware, OutputType outputType, ISettingsManager settingsManager, ITransducer transducer = null, Earside earside = Earside.Both, int? impedance = null)
         {
             m_hardware = hardware;
             m_audiometer = Hardware.Device.GetInterface<IAudiometer>();
@@ -77,6 +79,9 @@ namespace Cores.AudCalibration.ViewModels
             m_toneSignals = new FilteredObservableCollection<CalibrationSignalViewModel>(m_signals, s => s.SignalType.IsTone());
             m_broadbandSignals = new FilteredObservableCollection<CalibrationSignalViewModel>(m_signals, s => !s.SignalType.IsFrequencyDependent());
 
+            m_transducer = transducer ?? SuiteProps.Resolve<IAudCore>().TransducerManager.Transducers.FirstOrDefault(t => outputType.CanAssignTransducer(t.Type, t.Flags));
+            m_earside = earside;
+            m_impedance = impedance;
             UpdateCoupler();
 
             // Initial values.
@@ -110,6 +115,7 @@ namespace Cores.AudCalibration.ViewModels
 
         protected override void Activate()
         {
+            SaveOriginalCalibration();
             using (new SuspendUpdate(m_audiometer))
             {
                 SignalChannel.IsSignalPresented = false;
@@ -176,6 +182,21 @@ namespace Cores.AudCalibration.ViewModels
 
         private void UpdateSignals()
         {
+            m_supportedSignals.Clear();
+            m_supportedSignals.Add(PreferredToneSignal);
+            foreach (var signalType in m_audiometer.SignalTypes.Where(t => t.IsBroadband() || t.IsSpeech()))
+                m_supportedSignals.Add(signalType);
+
+            m_signals.Clear();
+            foreach (var frequency in m_frequencies)
+                m_signals.Add(new CalibrationSignalViewModel { SignalType = PreferredToneSignal, Frequency = frequency });
+            // the supported signals after the tone signal
+            foreach (var signalType in m_supportedSignals.Skip(1))
+                m_signals.Add(new CalibrationSignalViewModel { SignalType = signalType });
+            foreach (var signal in m_signals)
+                signal.Level = Calibration.GetLevel(m_earside, signal.SignalType, GetActualFrequency(signal));
+
+            SelectSignal();
         }
 
         private void SelectSignal()
@@ -288,14 +309,22 @@ namespace Cores.AudCalibration.ViewModels
 
         private void ClearActiveCalibration()
         {
+            ActiveSignal.Level = 0;
+            UpdateCalibrationLevels();
         }
 
         private void ClearSignalCalibrations()
         {
+            foreach (var signal in m_signals.Where(s => s.SignalType == ActiveSignal.SignalType))
+                signal.Level = 0;
+            UpdateCalibrationLevels();
         }
 
         private void ClearCalibrations()
         {
+            foreach (var signal in m_signals)
+                signal.Level = 0;
+            UpdateCalibrationLevels();
         }
 
         private void StopCalibration()
@@ -313,10 +342,12 @@ namespace Cores.AudCalibration.ViewModels
         private void CancelCalibration()
         {
             StopCalibration();
+            JsonTools.Copy(m_originalCalibration, Calibration);
         }
 
         private void SaveOriginalCalibration()
         {
+            m_originalCalibration = JsonTools.Clone(Calibration);
         }
 
         private void StartCalibrationCommon()
@@ -494,6 +525,13 @@ namespace Cores.AudCalibration.ViewModels
 
         private void Save()
         {
+            StopCalibration();
+            UpdateCalibrationLevels();
+            Calibration.SetTime(m_earside, DateTime.Now);
+            if (m_impedance != null)
+                Calibration.Impedance = m_impedance;
+            Calibration.CalibrationNotes = CalibrationNotes;
+            Close(ButtonType.OK);
         }
 
         private void OnSignalChannelPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs args)
@@ -509,6 +547,13 @@ namespace Cores.AudCalibration.ViewModels
 
         private void Accept(bool advance = false)
         {
+            if (!CanAccept)
+                return;
+
+            ActiveSignal.Level += TargetLevel - MeasuredLevel.Value;
+            MeasuredLevel = null;
+            if (advance)
+                Advance();
         }
 
         private bool Advance()
@@ -646,10 +691,14 @@ namespace Cores.AudCalibration.ViewModels
 
         private void UpdateActiveSignal()
         {
+            ActiveSignal = SelectedSignal;
+            foreach (var signal in m_signals)
+                signal.IsCalibrating = IsCalibrating && signal == ActiveSignal;
         }
 
         private void UpdateOutputLevel()
         {
+            UpdateAllLevels();
         }
 
         public CalibrationSignalViewModel ActiveSignal
@@ -716,6 +765,9 @@ namespace Cores.AudCalibration.ViewModels
         private int GetActualFrequency(CalibrationSignalViewModel selectedItem) => selectedItem.SignalType == SignalType.Whitenoise ? 1000 : (selectedItem.Frequency ?? 0);
         private void OnCalibrationOffsetChanged()
         {
+            Calibration.SetLevel(m_earside, ActiveSignal.SignalType, GetActualFrequency(ActiveSignal), ActiveSignal.Level);
+            m_isModified = true;
+            OnPropertyChanged(nameof(ActiveSignalCalibrationLevel));
         }
 
         private void OnActiveSignalPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs args)
@@ -726,6 +778,9 @@ namespace Cores.AudCalibration.ViewModels
 
         private void UpdateCalibrationLevels()
         {
+            foreach (var signal in m_signals)
+                Calibration.SetLevel(m_earside, signal.SignalType, GetActualFrequency(signal), signal.Level);
+            OnPropertyChanged(nameof(ActiveSignalCalibrationLevel));
         }
 
         public IHardware Hardware => m_hardware;
@@ -816,9 +871,9 @@ namespace Cores.AudCalibration.ViewModels
             }
         }
 
-        public string Serial => null;
+        public string Serial => Calibration.GetSerial(m_earside);
 
-        public string CalibrationDate => null;
+        public string CalibrationDate => Calibration.GetTime(m_earside).ToShortDateString();
 
         public bool IsCalibrating
         {

@@ -48,7 +48,7 @@ namespace Cores.AudCalibration.ViewModels
 
         public override bool CanConvert(Type objectType)
         {
-            return typeof(EqPointViewModel) == objectType;
+            return typeof(EqPoint).IsAssignableFrom(objectType);
         }
 
         public override bool CanRead => true;

@@ -28,7 +28,7 @@ namespace Cores.AudCalibration.ViewModels
 		#region Private Fields
 
 		Earside m_earside;
-		readonly IObservableCollection<Earside> m_earsides = new ObservableCollection<Earside>();
+		readonly IObservableCollection<Earside> m_earsides = new ObservableCollection<Earside> { Earside.Left, Earside.Right };
 
 		readonly ITransducerManager m_transducerManager;
 		readonly FilteredObservableCollection<ITransducer> m_transducers;
@@ -160,7 +160,7 @@ namespace Cores.AudCalibration.ViewModels
 
 		void Calibrate()
 		{
-			if (SuiteProps.Dialog.ShowDialog(new CalibrationViewModel(m_transducerManager, ActualEarside, m_outputType, m_transducer, Impedance, m_settingsManager)).IsOK())
+			if (SuiteProps.Dialog.ShowDialog(new FfCalibratorViewModel(m_transducerManager, ActualEarside, m_outputType, m_transducer, Impedance, m_settingsManager)).IsOK())
 			{
 				m_isModified = true;
 			}
@@ -349,7 +349,7 @@ namespace Cores.AudCalibration.ViewModels
 
 		#region Mono/Stereo
 
-		public bool IsStereo => !m_transducer.Flags.IsMono();
+		public bool IsStereo => m_transducer?.Flags.IsMono() != true;
 
 		Earside ActualEarside => IsStereo ? Earside : Earside.Both;
 
