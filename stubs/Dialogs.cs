@@ -85,7 +85,7 @@ namespace Seldavex.MvvmTools.Helpers.Implementations
         }
 
         /// <summary>The button the dialog closed with, once it has closed.</summary>
-        public ButtonType? Result { get; private set; }
+        internal ButtonType? Result { get; private set; }
 
         internal event Action Closed;
 
@@ -147,7 +147,7 @@ namespace Seldavex.MvvmTools.Helpers.Implementations
                 var panel = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = alignment };
                 foreach (var dialogButton in viewModel.Buttons)
                 {
-                    if ((dialogButton.HorizontalAlignment == HorizontalAlignment.Stretch ? HorizontalAlignment.Right : dialogButton.HorizontalAlignment) != alignment)
+                    if (dialogButton.HorizontalAlignment != alignment)
                         continue;
                     var button = new Button { Content = dialogButton.Label ?? dialogButton.Type.ToString(), MinWidth = 80, Margin = new Thickness(4, 0, 4, 0) };
                     if (dialogButton.Command != null)
