@@ -80,6 +80,7 @@ namespace Cores.AudCalibration.Example
             AddButton("Calibration setup", () => new CalibrationSetupViewModel(settingsManager));
 
             new Application().Run(new Window { Title = "Calibration", Content = panel, SizeToContent = SizeToContent.WidthAndHeight });
+            settingsManager.SaveSetting(settingsManager.GetSetting<CalibrationSettings>());
         }
     }
 }

@@ -1,17 +1,19 @@
 // Stand-ins for the devices: the hardware with its audiometer and calibration storage, the audiometer's
-// signal channels, and an SPL meter (with its manager) that measures what the audiometer stand-in plays.
-// They keep the state the code sets and raise its change events; no device is driven.
+// signal channels, and an SPL meter with its manager and panel that measures what the audiometer stand-in
+// plays. They keep the state the code sets and raise its change events; no device is driven.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using System.Windows;
+using System.Windows.Input;
 using Common.Interfaces.Core.Aud;
 using Common.Interfaces.Core.Common;
 using Common.Interfaces.Enums;
 using Common.Interfaces.Hardware;
 using Cores.Core.Aud;
 using Cores.Core.Common;
+using Seldavex.MvvmTools.Commands;
 using Seldavex.MvvmTools.Helpers.Implementations;
 
 namespace Common.Devices
@@ -142,6 +144,20 @@ namespace Common.Devices
         }
     }
 
+    /// <summary>Stands in for the suite's SPL meter panel: keeps its filter choices, and its read button raises ReadSplMeterInformation.</summary>
+    public class SplMeterViewModel : ISplMeterViewModel
+    {
+        public SplMeterViewModel()
+        {
+            ReadInformationCommand = new Command(() => ReadSplMeterInformation?.Invoke());
+        }
+
+        public SplMeterFilterType? Filter { get; set; }
+        public bool UseCustom { get; set; }
+        public ICommand ReadInformationCommand { get; }
+        public event Action ReadSplMeterInformation;
+    }
+
     public class SplMeterManager : PropertyChangeHelper, ISplMeterManager
     {
         ISplMeter m_splMeter;
@@ -152,8 +168,7 @@ namespace Common.Devices
             set => SetProperty(value, ref m_splMeter);
         }
 
-        /// <summary>The meter's own settings page is the suite's; the stand-in has none.</summary>
-        public ISplMeterViewModel SplMeterViewModel => null;
+        public ISplMeterViewModel SplMeterViewModel { get; } = new SplMeterViewModel();
 
         public object Settings { get; } = new Dictionary<string, string>();
     }

@@ -139,6 +139,8 @@ namespace Seldavex.MvvmTools.Helpers.Implementations
             if (!viewModel.OnInitDialog())
                 return ButtonType.Cancel;
 
+            viewModel.IsShown = true;
+            viewModel.Activate();
             var view = viewModel.GenerateView();
             view.DataContext ??= viewModel;
             var buttonBar = new Grid { Margin = new Thickness(8) };
@@ -185,8 +187,6 @@ namespace Seldavex.MvvmTools.Helpers.Implementations
                 window.Dispatcher.BeginInvoke(() => viewModel.Close(ButtonType.Cancel));
             };
 
-            viewModel.IsShown = true;
-            viewModel.Activate();
             window.ShowDialog();
             viewModel.Deactivate();
             viewModel.IsShown = false;

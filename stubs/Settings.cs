@@ -7,14 +7,20 @@ using Common.Interfaces.Configuration;
 using Common.Interfaces.Enums;
 using Common.Interfaces.Setup;
 using Common.SuiteTools;
+using Seldavex.MvvmTools.Helpers.Implementations;
 
 namespace Common.Config.Suite
 {
-    public class CalibrationEquipmentSettings
+    /// <summary>Raises its changes, so that a view shows the values read from the SPL meter.</summary>
+    public class CalibrationEquipmentSettings : PropertyChangeHelper
     {
-        public string Name { get; set; }
-        public string Serial { get; set; }
-        public DateTime? CalibrationDate { get; set; }
+        string m_name;
+        string m_serial;
+        DateTime? m_calibrationDate;
+
+        public string Name { get => m_name; set => SetProperty(value, ref m_name); }
+        public string Serial { get => m_serial; set => SetProperty(value, ref m_serial); }
+        public DateTime? CalibrationDate { get => m_calibrationDate; set => SetProperty(value, ref m_calibrationDate); }
     }
 
     public class CalibrationSettings

@@ -388,12 +388,12 @@ namespace Cores.AudCalibration.ViewModels
 
 		public string Serial
 		{
-			get => m_transducer?.Calibration?.GetSerial(m_earside);
+			get => m_transducer?.Calibration?.GetSerial(ActualEarside);
 			set
 			{
-				if (value == m_transducer.Calibration.GetSerial(m_earside)) return;
+				if (value == m_transducer.Calibration.GetSerial(ActualEarside)) return;
 
-				m_transducer.Calibration.SetSerial(m_earside, value);
+				m_transducer.Calibration.SetSerial(ActualEarside, value);
 				OnPropertyChanged(nameof(Serial));
 			}
 		}

@@ -1,4 +1,7 @@
+using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
+using Cores.AudCalibration.ViewModels;
 
 namespace Cores.AudCalibration.Views
 {
@@ -16,6 +19,20 @@ namespace Cores.AudCalibration.Views
 		{
 			DataContext = context;
 			InitializeComponent();
+		}
+
+		private void OnPointMouseDown(object sender, MouseButtonEventArgs e)
+		{
+			if (DataContext is CalibrateEqualizerViewModel viewModel)
+				viewModel.MouseClickAction(e, ((FrameworkElement)sender).DataContext);
+			e.Handled = true;
+		}
+
+		private void OnPointMouseWheel(object sender, MouseWheelEventArgs e)
+		{
+			if (DataContext is CalibrateEqualizerViewModel viewModel)
+				viewModel.MouseWheelAction(e.Delta, ((FrameworkElement)sender).DataContext);
+			e.Handled = true;
 		}
 	}
 }
