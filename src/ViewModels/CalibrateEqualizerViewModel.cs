@@ -277,7 +277,10 @@ namespace Cores.AudCalibration.ViewModels
         void OnSignalChannelPropertyChanged (object sender, System.ComponentModel.PropertyChangedEventArgs args)
         {
             if (args.PropertyName == nameof(Level))
+            {
+                m_level = SignalChannel.Level;
                 OnPropertyChanged (nameof (Level));
+            }
         }
 
         public bool CanAccept => true;

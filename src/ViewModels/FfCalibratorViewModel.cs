@@ -517,10 +517,11 @@ namespace Cores.AudCalibration.ViewModels
                 return false;
             }
 
+            var accepted = !aborted && ProcessAutoLevel(ActiveSignal, level);
             if (!isCalibrating)
                 StopCalibration();
 
-            return !aborted && ProcessAutoLevel(ActiveSignal, level);
+            return accepted;
         }
 
         private void Save()
@@ -538,6 +539,7 @@ namespace Cores.AudCalibration.ViewModels
         {
             if (args.PropertyName == nameof(SignalChannel.Level))
             {
+                OutputLevel = SignalChannel.Level;
                 OnPropertyChanged(nameof(OutputLevel));
             }
         }

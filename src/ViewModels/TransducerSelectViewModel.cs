@@ -398,7 +398,7 @@ namespace Cores.AudCalibration.ViewModels
 			}
 		}
 
-		public string CalibrationDate => m_transducer?.Calibration?.GetTime(m_earside).ToLongDateString();
+		public string CalibrationDate => m_transducer?.Calibration?.GetTime(ActualEarside).ToLongDateString();
 
 		public string DaysLeft
 		{
@@ -406,7 +406,7 @@ namespace Cores.AudCalibration.ViewModels
 			{
 				if (m_transducer?.Calibration == null) return Resources.Expired;
 
-				var days = (int)(DateTime.Now.Date - m_transducer.Calibration.GetTime(m_earside).AddMonths(m_calibrationSettings.CalibrationPeriod)).TotalDays;
+				var days = (int)(DateTime.Now.Date - m_transducer.Calibration.GetTime(ActualEarside).AddMonths(m_calibrationSettings.CalibrationPeriod)).TotalDays;
 
 				return days >= 0 ? Resources.Expired : (-days).ToString(System.Globalization.CultureInfo.InvariantCulture);
 			}
