@@ -12,8 +12,7 @@ using Common.Interfaces.Core.Common;
 using Common.Interfaces.Enums;
 using Common.Interfaces.Hardware;
 using Common.SuiteTools;
-using CoresCoreCommon = Cores.Core.Common.Equalization;
-using CoreInterfacesCommonEqPoint = Common.Interfaces.Core.Common.EqPoint;
+using Equalization = Cores.Core.Common.Equalization;
 using Seldavex.MvvmTools.Collections;
 using Seldavex.MvvmTools.Commands;
 using Seldavex.MvvmTools.Helpers.Implementations;
@@ -22,7 +21,6 @@ using Seldavex.MvvmTools.Math;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Cores.AudCalibration.Views;
-using ValueTuple = System.ValueTuple;
 
 namespace Cores.AudCalibration.ViewModels
 {
@@ -34,7 +32,7 @@ namespace Cores.AudCalibration.ViewModels
         }
     }
 
-    public class EqPointViewModel : CoreInterfacesCommonEqPoint, IComparable<EqPointViewModel>
+    public class EqPointViewModel : EqPoint, IComparable<EqPointViewModel>
     {
         const int MaxOrder = 48;
 
@@ -45,7 +43,7 @@ namespace Cores.AudCalibration.ViewModels
         {
         }
 
-        public EqPointViewModel (CoreInterfacesCommonEqPoint p)
+        public EqPointViewModel (EqPoint p)
             : base(p)
         {
         }
@@ -109,7 +107,7 @@ namespace Cores.AudCalibration.ViewModels
             }
         }
 
-        public new double Bandwidth => CoreInterfacesCommonEqPoint.CalcBandwidth (Q);
+        public new double Bandwidth => EqPoint.CalcBandwidth (Q);
 
         public int Order
         {
@@ -130,8 +128,8 @@ namespace Cores.AudCalibration.ViewModels
 
     public class CalibrateEqualizerViewModel : BaseDialogViewModel
     {
-        public IEnumerable<CoreInterfacesCommonEqPoint.FilterType> FilterTypes { get; } =
-            Enum.GetValues (typeof(CoreInterfacesCommonEqPoint.FilterType)).Cast<CoreInterfacesCommonEqPoint.FilterType> ();
+        public IEnumerable<EqPoint.FilterType> FilterTypes { get; } =
+            Enum.GetValues (typeof(EqPoint.FilterType)).Cast<EqPoint.FilterType> ();
 
         const int CrossFadeTime = 40;
 
@@ -151,7 +149,7 @@ namespace Cores.AudCalibration.ViewModels
         bool m_isModified = false;
         IList<Point> m_response;
         string m_responseText;
-        Cores.Core.Common.Equalization m_equalization;
+        Equalization m_equalization;
         ITransducer m_transducer;
 
         internal static CalibrateEqualizerViewModel Current { get; private set; }
@@ -208,7 +206,7 @@ namespace Cores.AudCalibration.ViewModels
                 SelectedOutputType = OutputTypes.FirstOrDefault ();
                 SignalChannel.PulseType = PulseType.Continuous;
                 SignalChannel.EqualizerType = SpeechEqType.AddToEnd;
-                m_equalization = new CoresCoreCommon (m_transducer.GetSpeechEqualization (DefaultEqType));
+                m_equalization = new Equalization (m_transducer.GetSpeechEqualization (DefaultEqType));
                 UpdateEqPoints ();
                 UpdateAudiometer ();
 
@@ -370,7 +368,7 @@ namespace Cores.AudCalibration.ViewModels
 
         public EqPointViewModel SelectedPoint
         {
-            get => m_eqPoints.FirstOrDefault (p => p.IsSelected) ?? null;
+            get => m_eqPoints.FirstOrDefault (p => p.IsSelected);
             set
             {
                 var old = SelectedPoint;
@@ -558,7 +556,7 @@ namespace Cores.AudCalibration.ViewModels
 
         void AddEqPoint (Point point)
         {
-            var p = new EqPointViewModel (new CoreInterfacesCommonEqPoint ((int)point.X, point.Y, 1.0, true));
+            var p = new EqPointViewModel (new EqPoint ((int)point.X, point.Y, 1.0, true));
             EqualizerPoints.Add (p);
             SelectedPoint = p;
             UpdateEqualizer ();
