@@ -41,9 +41,9 @@ namespace Cores.AudCalibration.ViewModels
             int freq=(int)array[offset++];
             double gain=(double)array[offset++];
             double q=array.Count>offset?(double)array[offset++]:0.5;
-            bool bwType=true;
-            if (array.Count>offset&&array[offset].Type==JTokenType.String&&array[offset].ToString().Equals("bw", StringComparison.InvariantCultureIgnoreCase))bwType=false;
-            return new EqPointViewModel(new EqPoint(filterType, freq, gain, q, bwType));
+            bool isQ=true;
+            if (array.Count>offset&&array[offset].Type==JTokenType.String&&array[offset].ToString().Equals("bw", StringComparison.InvariantCultureIgnoreCase))isQ=false;
+            return new EqPointViewModel(new EqPoint(filterType, freq, gain, q, isQ));
         }
 
         public override bool CanConvert(Type objectType)
