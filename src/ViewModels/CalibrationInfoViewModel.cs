@@ -33,7 +33,7 @@ namespace Cores.AudCalibration.ViewModels
             m_expirationMonths = expirationMonths;
             m_calibrations = new ConverterObservableCollection<ITransducer, CalibrationDataViewModel>(
                 m_calibratedTransducers,
-                transducer => new CalibrationDataViewModel(transducer, (int)expirationMonths));
+                transducer => new CalibrationDataViewModel(transducer, expirationMonths));
             m_selectedCalibration = m_calibrations.FirstOrDefault();
         }
 
@@ -81,8 +81,7 @@ namespace Cores.AudCalibration.ViewModels
         {
             get
             {
-                var iAccessManager = m_accessManager;
-                if (!(iAccessManager?.CurrentAccessLevel.CanLoadCalibration() ?? true))
+                if (!(m_accessManager?.CurrentAccessLevel.CanLoadCalibration() ?? true))
                     return false;
                 var storage = m_transducerManager?.Hardware?.Device.GetInterface<IAudiometerCalibrationStorage>();
                 return storage != null && !storage.IsReadOnly;
